@@ -26,10 +26,10 @@ public sealed class Spring
     public bool IsMoving => Motion.IsActive(this);
 
     /// <summary>Anda até o alvo. Com "reduzir movimento" ligado, pula direto.</summary>
-    public Spring To(double target, double? response = null, double? damping = null)
+    public Spring To(double target, double? response = null, double? bounce = null)
     {
         if (response is double r) Response = r;
-        if (damping is double d) Damping = d;
+        if (bounce is double d) Damping = d;   // razão de amortecimento: 1 sem passar do alvo, 0.82 quica um pouco
         Target = target;
         if (Motion.Reduced) { Snap(target); return this; }
         // Already at rest on the target, so it snaps without registering for motion, and Settled

@@ -208,7 +208,7 @@ public static class Ui
     /// <summary>
     /// Tom da superfície. O modo sólido é opaco; vidro e acrílico deixam o fundo aparecer.
     /// </summary>
-    public static Brush TintBrush(double espessura) => Tint(espessura);
+    public static Brush TintBrush(double espessura = 0.5) => Tint(espessura);
 
     static Brush Tint(double espessura)
     {
