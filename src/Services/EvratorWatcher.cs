@@ -14,8 +14,8 @@ namespace Vitral.Services;
 /// </summary>
 public sealed class EvratorWatcher
 {
-    public const string Api = "https://api.evrator.example/api";
-    public const string Site = "https://www.evrator.example";
+    public static readonly string Api = Environment.GetEnvironmentVariable("VITRAL_EVRATOR_API") ?? "https://api.evrator.example/api";
+    public static readonly string Site = Environment.GetEnvironmentVariable("VITRAL_EVRATOR_SITE") ?? "https://www.evrator.example";
     private readonly DispatcherTimer _timer;
     /// <summary>
     /// Prevents overlapping polls when the immediate poll from Start meets a timer tick or a
