@@ -22,7 +22,7 @@ public static class Licenca
         "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAE/0m1no85OsTYDDO+fU20+NUanedhpo05k2wrNnHqFUvKWmOj0nLjv5vwT9VI0yMUcTmTnYJHMvUd5Z3LyFesXg==";
 
     public const int DiasDeTeste = 7;
-    public const string Api = "https://licenca-api.example/api/vitral";
+    public static readonly string Api = Environment.GetEnvironmentVariable("VITRAL_LICENCA_API") ?? "https://licenca-api.example/api/vitral";
     private const string Reg = "Software\\Vitral";   // HKCU; valor "i" = início do teste
 
     private static string Arq => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Vitral", "licenca.txt");
@@ -68,8 +68,9 @@ public static class Licenca
 
     /// <summary>
     /// Only whole elapsed days count: after 2.9 days 5 remain, and from day 7 on it stays at 0.
+    /// Never above 7: UtcNow is read before Inicio, which may then be a tick later.
     /// </summary>
-    public static int DiasRestantes => Math.Max(0, DiasDeTeste - (int)Math.Floor((DateTime.UtcNow - Inicio).TotalDays));
+    public static int DiasRestantes => Math.Clamp(DiasDeTeste - (int)Math.Floor((DateTime.UtcNow - Inicio).TotalDays), 0, DiasDeTeste);
     public static bool TesteAcabou => !Ativa && DiasRestantes <= 0;
 
     public static bool Valida(string licenca, out string? email)
