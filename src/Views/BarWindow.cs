@@ -515,8 +515,9 @@ namespace Vitral.Views
         private void Vidro(FrameworkElement el, Func<double> raio)
         {
             // With the integrated strip, only the strip itself is registered for glass; the
-            // capsules and pills drawn on it are skipped.
-            if (Ui.BarIntegrada && el != _faixa) return;
+            // capsules and pills drawn on it are skipped. Before OnSourceInitialized there is no
+            // _glass yet: RegistrarVidros registers the first build then.
+            if (_glass == null || Ui.BarIntegrada && el != _faixa) return;
             _glass.Add(el, raio);
         }
 
@@ -549,6 +550,8 @@ namespace Vitral.Views
             Vidro(_esq, () => CapRadius);
             Vidro(_dock, () => CapRadius);
             Vidro(_dir, () => CapRadius);
+            // On a rebuild MontarMidia already added it; GlassHost.Add ignores the repeat.
+            Vidro(_pillMidia!, () => PillH / 2);
         }
 
         /// <summary>
