@@ -235,6 +235,7 @@ namespace Vitral.Views
                 _cfg.SilenceBanners = v;
                 _cfg.Save();
                 Banners.Enabled = v;
+                _hub.Absorver = v;
                 if (v) Banners.SilenceAll();
                 else Banners.RestoreAll();
             })));
@@ -574,9 +575,21 @@ namespace Vitral.Views
             // ignoring case.
             _hub.WindowByTitle = nome => _tracker.Groups.SelectMany(g => g.Windows)
                 .FirstOrDefault(h => Native.WindowText(h).IndexOf(nome, StringComparison.OrdinalIgnoreCase) >= 0);
+            // The swallow rule below reads MostrarMusica on every alert, so toggling the music
+            // pill takes effect without rewiring. It matches against the AUMID and the app name
+            // joined with a space.
+            // com a pill de música ligada, os alertas dos players não viram pill
+            _hub.Engolir = a => _cfg.MostrarMusica && EhPlayer(a.Aumid + " " + a.AppName);
+            _hub.Absorver = _cfg.SilenceBanners;
             // Hub events are moved onto the dispatcher before they touch any pill. The trial
-            // filter applies only to additions, so removals always go through.
-            _hub.Added += a => Dispatcher.BeginInvoke(() => { if (AlertaPermitido(a)) PillAdd(a); });
+            // filter applies only to additions, so removals always go through. A new alert brings
+            // an auto-hidden bar back, unless the bar is silent.
+            _hub.Added += a => Dispatcher.BeginInvoke(() =>
+            {
+                if (!AlertaPermitido(a)) return;
+                PillAdd(a);
+                if (_escondida && !Silencioso) Mostrar();
+            });
             _hub.Removed += a => Dispatcher.BeginInvoke(() => PillRemove(a));
             _tanque.Changed += AtualizarTanque;
             _tanque.Alert += (chave, titulo, corpo) => _hub.PushSynthetic(
@@ -814,7 +827,7 @@ namespace Vitral.Views
             if (_cfg.MostrarGrafite) { _grafite.Start(); AtualizarGrafite(); }
             // Live alerts are replayed oldest first from a snapshot, rebuilding the pills in
             // arrival order.
-            foreach (var a in _hub.Todos.OrderBy(x => x.Quando).ToList()) PillAdd(a);
+            foreach (var a in _hub.Todos.Where(AlertaPermitido).OrderBy(x => x.Quando).ToList()) PillAdd(a);
             // Passing true means an auto-hiding bar goes straight back to hidden after a rebuild.
             AplicarPresenca(true);
         }
@@ -1371,13 +1384,7 @@ namespace Vitral.Views
         private void IniciarFontes()
         {
             _midia.Changed += AtualizarMidia;
-            // The swallow rule below reads MostrarMusica on every alert, so toggling the music
-            // pill takes effect without rewiring. It matches against the AUMID and the app name
-            // joined with a space.
             if (_cfg.MostrarMusica) _midia.Start();
-            // com a pill de música ligada, os alertas dos players não viram pill
-            _hub.Engolir = a => _cfg.MostrarMusica && EhPlayer(a.Aumid + " " + a.AppName);
-            _hub.Absorver = _cfg.SilenceBanners;
 
             _obsidian.Mudou += n =>
             {
@@ -1427,8 +1434,10 @@ namespace Vitral.Views
                 if (_card.IsOpen && _refazerCard == new Func<UIElement>(CardAjustes)) RefazerCard();
             };
             if (_cfg.MostrarEvrator) _evrator.Start();
-            // Set last, so PausarFontes stays a no-op until every source is wired.
+            // Set last, so PausarFontes stays a no-op until every source is wired. The current
+            // mode (jogo or full screen) is applied again now that it can pause them.
             _fontesProntas = true;
+            AplicarModo();
         }
 
         private static string ObsidianExe() =>
