@@ -55,14 +55,15 @@ public sealed class Config
     public static Config Load()
     {
         Config? c = null;
+        bool ilegivel = false;
         // A missing, unreadable or malformed file falls back to defaults. Properties absent from
-        // the JSON keep their initializers.
-        try { if (File.Exists(Arq)) c = JsonSerializer.Deserialize<Config>(File.ReadAllText(Arq)); } catch { }
+        // the JSON keep their initializers. An existing file that can't be read isn't saved over.
+        try { if (File.Exists(Arq)) c = JsonSerializer.Deserialize<Config>(File.ReadAllText(Arq)); } catch { ilegivel = true; }
         c ??= new Config();
         if (c.Pins == null)   // first run: borrow the Windows taskbar pins
         {
             c.Pins = ImportarFixadosDoWindows();
-            c.Save();
+            if (!ilegivel) c.Save();
         }
         return c;
     }

@@ -61,7 +61,7 @@ public sealed class EvratorWatcher
     /// <summary>Reduz o ritmo no modo /ferias: continua consultando, só que mais devagar.</summary>
     public void SetSlow(bool lento) => _timer.Interval = TimeSpan.FromSeconds(lento ? 120 : 30);
 
-    /// <summary>vitral://auth?token=…&user=… — o site monta a URL, o Windows abre o Vitral com ela</summary>
+    /// <summary>vitral://auth?token=…&user=…&state=… — o site monta a URL, o Windows abre o Vitral com ela</summary>
     public static void RegistrarProtocolo()
     {
         try
@@ -75,16 +75,22 @@ public sealed class EvratorWatcher
         catch { }
     }
 
-    public static void Entrar()
-        => Launch.Uri($"{Site}/autorizar-app?app=vitral&callback={Uri.EscapeDataString("vitral://auth")}");
+    /// <summary>O state do último Entrar: só o link que o devolve conecta a conta, uma vez.</summary>
+    private static string? _estado;
 
-    /// <summary>Chega o vitral://auth?token=…&user=…. Devolve true quando deu certo.</summary>
+    public static void Entrar()
+    {
+        _estado = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
+        Launch.Uri($"{Site}/autorizar-app?app=vitral&state={_estado}&callback={Uri.EscapeDataString("vitral://auth")}");
+    }
+
+    /// <summary>Chega o vitral://auth?token=…&user=…&state=…. Devolve true quando deu certo.</summary>
     public bool ReceberLink(string link)
     {
         if (string.IsNullOrEmpty(link) || !link.StartsWith("vitral://auth", StringComparison.OrdinalIgnoreCase)) return false;
         var i = link.IndexOf('?');
         if (i < 0) return false;
-        string? token = null, nome = null;
+        string? token = null, nome = null, estado = null;
         // Pairs without '=' or with an empty key are skipped. A repeated key keeps its last value.
         foreach (var par in link[(i + 1)..].Split('&'))
         {
@@ -93,6 +99,7 @@ public sealed class EvratorWatcher
             var chave = par[..k];
             var valor = Uri.UnescapeDataString(par[(k + 1)..]);
             if (chave == "token") token = valor;
+            if (chave == "state") estado = valor;
             if (chave == "user")
                 try
                 {
@@ -105,7 +112,9 @@ public sealed class EvratorWatcher
                 }
                 catch { /* user não é JSON: segue sem o nome */ }
         }
-        if (string.IsNullOrEmpty(token)) return false;
+        // Um link que não devolve o state do Entrar deste Vitral não é a resposta dele.
+        if (string.IsNullOrEmpty(token) || _estado is null || estado != _estado) return false;
+        _estado = null;
         Guardar(token, nome);
         // Resets the window and the seen set so a new login starts fresh. Only notifications from
         // the last 30 minutes count as new.
@@ -188,8 +197,10 @@ public sealed class EvratorWatcher
             var novas = new List<Aviso>();
             foreach (var item in lista.EnumerateArray())
             {
+                // An item without an id is skipped, so it can't end the poll after others were seen.
+                if (!item.TryGetProperty("id", out var idp)) continue;
                 // ToString accepts numeric and string ids alike.
-                var id = item.GetProperty("id").ToString();
+                var id = idp.ToString();
                 if (item.TryGetProperty("read", out var r0) && r0.ValueKind == JsonValueKind.True)
                 {
                     // Lido fires only for ids this app already reported. Read items it never
@@ -198,8 +209,9 @@ public sealed class EvratorWatcher
                     continue;
                 }
                 if (_vistos.Contains(id)) continue;
-                var quando = item.TryGetProperty("createdAt", out var c) && DateTimeOffset.TryParse(c.GetString(), out var dt)
-                    ? dt : DateTimeOffset.Now;
+                // A createdAt that isn't a date string counts as now, like a missing one.
+                var quando = item.TryGetProperty("createdAt", out var c) && c.ValueKind == JsonValueKind.String
+                    && DateTimeOffset.TryParse(c.GetString(), out var dt) ? dt : DateTimeOffset.Now;
                 if (quando < _desde) continue; // histórico de antes de abrir o app não conta como novo
                 _vistos.Add(id);
                 var tipo = item.TryGetProperty("type", out var t) && t.ValueKind == JsonValueKind.String ? t.GetString()! : "";

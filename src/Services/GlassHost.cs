@@ -124,8 +124,8 @@ public sealed partial class GlassHost
         _anexado = true;
         _hosts.Add(this);
         // Closing the main window drops the host from the static list, so Enabled no longer
-        // reaches it, and closes its backdrop window.
-        _win.Closed += (_, _) => { _hosts.Remove(this); _fundo?.Close(); };
+        // reaches it, unhooks Sync from the frame clock and closes its backdrop window.
+        _win.Closed += (_, _) => { _hosts.Remove(this); Motion.Frame -= Sync; _fundo?.Close(); };
         _win.LocationChanged += (_, _) => Seguir();
         _win.SizeChanged += (_, _) => Seguir();
         _win.IsVisibleChanged += (_, _) => { if (_fundo == null) return; if (_win.IsVisible && Ok) { Seguir(); _fundo.Show(); } else _fundo.Hide(); };   // acompanha a principal

@@ -112,7 +112,11 @@ public sealed class MediaWatcher
             bool mudou = titulo != Titulo || artista != Artista;
             Titulo = titulo; Artista = artista; Album = props?.AlbumTitle;
             if (mudou)
-                Capa = await CapaDe(props?.Thumbnail);
+            {
+                var capa = await CapaDe(props?.Thumbnail);
+                // A newer read may have changed the track during the decode: then its cover wins.
+                if (ReferenceEquals(sess, _sessao) && titulo == Titulo && artista == Artista) Capa = capa;
+            }
         }
         catch { }
         // Play state and timeline are still read when reading the properties failed.

@@ -146,9 +146,10 @@ public sealed class ObsidianWatcher : IDisposable
     {
         try
         {
-            // Prefix match against the vault list. A note outside every vault falls back to its
-            // own folder, which makes Relativo just the file name.
-            var cofre = Cofres().FirstOrDefault(c => arq.StartsWith(c, StringComparison.OrdinalIgnoreCase))
+            // Folder prefix match against the vault list, so C:\Notas doesn't claim C:\Notas2. A note
+            // outside every vault falls back to its own folder, which makes Relativo just the file name.
+            var cofre = Cofres().FirstOrDefault(c => arq.StartsWith(Path.TrimEndingDirectorySeparator(c) + Path.DirectorySeparatorChar,
+                    StringComparison.OrdinalIgnoreCase))
                 ?? Path.GetDirectoryName(arq)!;
             // lê o começo sem travar com FileShare amplo (Obsidian escreve constantemente)
             string inicio;

@@ -56,7 +56,7 @@ public static class Sites
         // A null AUMID becomes empty, so it never counts as a browser.
         var s = (aumid ?? "").ToLowerInvariant();
         return s is "chrome" || s.Contains("chrome") || s.Contains("msedge") || s.Contains("brave")
-            || s.Contains("opera") || s.Contains("firefox") || s.Contains("vivaldi") || s.Contains("arc");
+            || s.Contains("opera") || s.Contains("firefox") || s.Contains("vivaldi") || Regex.IsMatch(s, "(^|[^a-z])arc([^a-z]|$)");
     }
 
     /// <summary>If the alert is from one of the listed sites, gives it identity. Modifies the record.</summary>

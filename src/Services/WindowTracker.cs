@@ -39,6 +39,7 @@ public sealed class WindowTracker : IDisposable
     private readonly DispatcherTimer _debounce;
     private IntPtr _hookObj;
     private IntPtr _hookCloak;
+    private IntPtr _hookNome;
     private const uint EVENT_OBJECT_DESTROY = 0x8001;
     /// <summary>
     /// The DESTROY..HIDE hook range also covers 0x8002, the show event.
@@ -46,6 +47,7 @@ public sealed class WindowTracker : IDisposable
     private const uint EVENT_OBJECT_HIDE    = 0x8003;
     private const uint EVENT_OBJECT_CLOAKED   = 0x8017;
     private const uint EVENT_OBJECT_UNCLOAKED = 0x8018;
+    private const uint EVENT_OBJECT_NAMECHANGE = 0x800C;   // ganhou título
 
     public WindowTracker()
     {
@@ -71,6 +73,8 @@ public sealed class WindowTracker : IDisposable
         _hookObj = Native.SetWinEventHook(EVENT_OBJECT_DESTROY, EVENT_OBJECT_HIDE,
             IntPtr.Zero, _proc, 0, 0, Native.WINEVENT_OUTOFCONTEXT);
         _hookCloak = Native.SetWinEventHook(EVENT_OBJECT_CLOAKED, EVENT_OBJECT_UNCLOAKED,
+            IntPtr.Zero, _proc, 0, 0, Native.WINEVENT_OUTOFCONTEXT);
+        _hookNome = Native.SetWinEventHook(EVENT_OBJECT_NAMECHANGE, EVENT_OBJECT_NAMECHANGE,
             IntPtr.Zero, _proc, 0, 0, Native.WINEVENT_OUTOFCONTEXT);
         Foreground = Native.GetForegroundWindow();
         Refresh();
@@ -222,5 +226,6 @@ public sealed class WindowTracker : IDisposable
         if (_hookFg != IntPtr.Zero) Native.UnhookWinEvent(_hookFg);
         if (_hookObj != IntPtr.Zero) Native.UnhookWinEvent(_hookObj);
         if (_hookCloak != IntPtr.Zero) Native.UnhookWinEvent(_hookCloak);
+        if (_hookNome != IntPtr.Zero) Native.UnhookWinEvent(_hookNome);
     }
 }

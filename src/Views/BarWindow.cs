@@ -1144,7 +1144,12 @@ namespace Vitral.Views
             {
                 var g = apps.FirstOrDefault(a => !usados.Contains(a) && Casa(p, a));
                 if (g != null) usados.Add(g);
-                alvo.Add((KeyOf(p), p, g));
+                // Pins that share a key (two shortcuts to one exe) keep their own items: each is
+                // told apart by its shortcut, and an identical repeat by a '#'.
+                var k = KeyOf(p);
+                if (_cfg.Pins.Count(o => KeyOf(o) == k) > 1) k += "|" + p.Path?.ToLowerInvariant();
+                while (alvo.Exists(o => o.key == k)) k += "#";
+                alvo.Add((k, p, g));
             }
             foreach (var g in apps.Where(a => !usados.Contains(a))) alvo.Add((g.Key, null, g));
 

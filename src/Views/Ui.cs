@@ -91,7 +91,7 @@ public static class Ui
     static Brush? _grao;
 
     /// <summary>O grão é o que faz isto lembrar vidro, e só cabe no vidro translúcido. No sólido ele suja o painel.</summary>
-    static Brush? GraoAtual => Estilo == "vidro" && RealGlass ? null : Grao;
+    static Brush? GraoAtual => Estilo == "vidro" && RealGlass ? Grao : null;
     /// <summary>
     /// The floating bar never gets grain on its strip.
     /// </summary>

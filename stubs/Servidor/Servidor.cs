@@ -92,7 +92,9 @@ public static class Servidor
                 lock (c) c.Tokens.Add(token);
                 var user = JsonSerializer.Serialize(new { displayName = c.Nome }, Opcoes);
                 res.StatusCode = 302;
-                res.RedirectLocation = $"{volta}?token={Uri.EscapeDataString(token)}&user={Uri.EscapeDataString(user)}";
+                // o state vai de volta como veio: é ele que o Vitral confere
+                res.RedirectLocation = $"{volta}?token={Uri.EscapeDataString(token)}&user={Uri.EscapeDataString(user)}"
+                    + $"&state={Uri.EscapeDataString(req.QueryString["state"] ?? "")}";
                 return;
 
             // ---- API da Evrator: notificações da conta
