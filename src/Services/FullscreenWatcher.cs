@@ -25,10 +25,10 @@ public sealed class FullscreenWatcher : IDisposable
 
     public void Start()
     {
-        // Flags 0 means an out-of-context hook for all processes. Callbacks arrive through this
+        // An out-of-context hook for all processes. Callbacks arrive through this
         // thread's message loop.
         _hook = Native.SetWinEventHook(Native.EVENT_SYSTEM_FOREGROUND, Native.EVENT_SYSTEM_FOREGROUND,
-            nint.Zero, _proc, 0, 0, 0);
+            nint.Zero, _proc, 0, 0, Native.WINEVENT_OUTOFCONTEXT);
         _timer.Start();
         // Sets Active right away instead of waiting for the first tick or event.
         Check();

@@ -233,7 +233,7 @@ public sealed class ShellBar : IDisposable
             // first. handled stays false, so WPF still processes the message.
             _win.Dispatcher.BeginInvoke(Posicionar, System.Windows.Threading.DispatcherPriority.Background);
         }
-        else if (msg == 0x0021 /*WM_MOUSEACTIVATE*/)
+        else if (msg == Native.WM_MOUSEACTIVATE)
         {
             handled = true; return new IntPtr(Native.MA_NOACTIVATE); // never steals focus
         }

@@ -531,7 +531,7 @@ namespace Vitral.Views
         {
             base.OnSourceInitialized(e);
             Native.AddExStyle(new WindowInteropHelper(this).Handle,
-                0x08000080L); // WS_EX_NOACTIVATE | WS_EX_TOOLWINDOW
+                Native.WS_EX_NOACTIVATE | Native.WS_EX_TOOLWINDOW);
             GlassHost.PrepareTransparent(this);
             _glass = new GlassHost(this);
             _glass.Attach();
@@ -2550,9 +2550,9 @@ namespace Vitral.Views
             _clicavel = !sim;
             var h = new WindowInteropHelper(this).Handle;
             if (h == IntPtr.Zero) return;
-            long estilo = Native.GetWindowLongPtr(h, -20).ToInt64(); // GWL_EXSTYLE
-            estilo = sim ? estilo | 0x20L : estilo & ~0x20L;
-            Native.SetWindowLongPtr(h, -20, new IntPtr(estilo));
+            long estilo = Native.GetWindowLongPtr(h, Native.GWL_EXSTYLE).ToInt64();
+            estilo = sim ? estilo | Native.WS_EX_TRANSPARENT : estilo & ~Native.WS_EX_TRANSPARENT;
+            Native.SetWindowLongPtr(h, Native.GWL_EXSTYLE, new IntPtr(estilo));
         }
 
         // escondida: encostar na borda de baixo traz a barra; visível: afastar o mouse esconde
