@@ -11,8 +11,7 @@ public static class Shortcut
         {
             // The COM object is late-bound by ProgID. Any failure, or an empty target, yields
             // null.
-            var sh = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell")!)!;
-            dynamic shell = sh;
+            dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell")!)!;
             dynamic atalho = shell.CreateShortcut(lnk);
             string t = atalho.TargetPath;
             return string.IsNullOrWhiteSpace(t) ? null : t;

@@ -55,7 +55,7 @@ public static class Sites
     {
         // A null AUMID becomes empty, so it never counts as a browser.
         var s = (aumid ?? "").ToLowerInvariant();
-        return s is "chrome" || s.Contains("chrome") || s.Contains("msedge") || s.Contains("brave")
+        return s.Contains("chrome") || s.Contains("msedge") || s.Contains("brave")
             || s.Contains("opera") || s.Contains("firefox") || s.Contains("vivaldi") || Regex.IsMatch(s, "(^|[^a-z])arc([^a-z]|$)");
     }
 

@@ -205,7 +205,7 @@ namespace Vitral.Views
                 var atual = _cfg.Intensidade < 0.35 ? 0 : _cfg.Intensidade < 0.7 ? 1 : 2;
                 card.Children.Add(Linha("Tinta", Segmentado(["Leve", "Média", "Forte"], atual, i => { _cfg.Intensidade = new[] { 0.2, 0.5, 0.85 }[i]; _cfg.Save(); Reconstruir(manterAjustes: true); }, largura: 226)));
             }
-            card.Children.Add(Linha("Tamanho", Segmentado(["Normal", "Compacta"], _cfg.Compacta != false ? 1 : 0,
+            card.Children.Add(Linha("Tamanho", Segmentado(["Normal", "Compacta"], _cfg.Compacta ? 1 : 0,
                 i => { _cfg.Compacta = i == 1; _cfg.Save(); Reconstruir(manterAjustes: true); }, largura: 226)));
             // Any stored count maps to the nearest segment at or above it: 4 shows as "5", and
             // anything above 5 shows as "8". Changing it only re-sorts the pills and needs no
@@ -275,7 +275,7 @@ namespace Vitral.Views
         {
             var conectado = _evrator.Conectado;
             var texto = Ui.Label(conectado ? "Desconectar" : "Conectar conta", 12, FontWeights.SemiBold,
-                conectado ? (Brush)Ui.Secondary : Brushes.White);
+                conectado ? Ui.Secondary : Brushes.White);
             var botao = Ui.Pressable(texto, double.NaN, 28, 14, () =>
             {
                 // This reads Conectado again at click time instead of using the captured value. A
@@ -294,7 +294,7 @@ namespace Vitral.Views
                 _cfg.Save();
                 RefazerCard();
             }, conectado ? Ui.Hairline : new SolidColorBrush(CorEvrator),
-               conectado ? (Brush)Ui.Hover : new SolidColorBrush(Ui.Mix(CorEvrator, Colors.White, 0.15)));
+               conectado ? Ui.Hover : new SolidColorBrush(Ui.Mix(CorEvrator, Colors.White, 0.15)));
             botao.Padding = new Thickness(12, 0, 12, 0);
             return botao;
         }

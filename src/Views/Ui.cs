@@ -164,7 +164,7 @@ public static class Ui
             b.CacheOption = BitmapCacheOption.OnLoad; b.CreateOptions = BitmapCreateOptions.IgnoreImageCache; b.DecodePixelWidth = 64;
             // EndInit must run inside the using block: after it the stream is disposed.
             using (var fs = System.IO.File.OpenRead(patch)) { b.StreamSource = fs; b.EndInit(); }
-            ((System.Windows.Freezable)b).Freeze();
+            b.Freeze();
             _wall = b; _wallDe = assinatura;
             return b;
         }
