@@ -165,7 +165,7 @@ public sealed class ShellBar : IDisposable
     {
         // The AppBar API works in physical pixels and WPF in DIPs. For a 1536×864 DIP screen at
         // 1.25, this gives 1920×1080 px, and a 48 DIP bar becomes 60 px with its top at 1020.
-        double dpi = VisualTreeHelperDpi();
+        double dpi = EscalaDpi();
         int wDip = (int)SystemParameters.PrimaryScreenWidth, hDip = (int)SystemParameters.PrimaryScreenHeight;
         int wPx = (int)Math.Round(wDip * dpi), hPx = (int)Math.Round(hDip * dpi);
         int hBar = (int)Math.Round(HeightDip * dpi);
@@ -198,7 +198,7 @@ public sealed class ShellBar : IDisposable
         Moved?.Invoke();
     }
 
-    private double VisualTreeHelperDpi()
+    private double EscalaDpi()
     {
         var src = PresentationSource.FromVisual(_win);
         // Without a presentation source the scale is taken as 1.0 (96 DPI).

@@ -192,15 +192,15 @@ public sealed class TanqueWatcher
                     if (!t.Contains("\"session.usage_record\"")) continue;
                     using var j = JsonDocument.Parse(t);
                     var d = j.RootElement.GetProperty("data");
-                    var past = d.GetProperty("usage");
-                    var tam = (long?)Num(past, "inputTokens") ?? 0;
+                    var uso = d.GetProperty("usage");
+                    var tam = (long?)Num(uso, "inputTokens") ?? 0;
                     // A zero or missing count skips to an older record instead of reporting 0%.
                     if (tam <= 0) continue;
                     // Falls back to 128000 when the record gives no window.
-                    var janela = (long?)Num(past, "maxPromptTokens") ?? 128000;
+                    var janela = (long?)Num(uso, "maxPromptTokens") ?? 128000;
                     st.ChatTokens = tam; st.ChatJanela = janela;
                     st.ChatPct = tam * 100.0 / janela;
-                    st.ChatModelo = Str(past, "model") ?? "copilot";
+                    st.ChatModelo = Str(uso, "model") ?? "copilot";
                     break;
                 }
                 if (!t.Contains("\"usage\"") || !t.Contains("\"assistant\"")) continue;

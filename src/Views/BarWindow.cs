@@ -446,7 +446,7 @@ namespace Vitral.Views
             _gBat.Text = bat ?? ""; _gBat.Visibility = bat == null ? Visibility.Collapsed : Visibility.Visible;
             // If the status tooltip is open over the quick-settings button, it is reopened with
             // the fresh summary, so the tooltip text follows volume and network changes live.
-            if (_rotulo.IsOpen && _rotulo.Owner2 == _botRapidos)
+            if (_rotulo.IsOpen && _rotulo.Opener == _botRapidos)
             {
                 var texto = Ui.Label(_status.Resumo, 12.5, FontWeights.Medium);
                 texto.Margin = new Thickness(12, 6, 12, 7);
@@ -806,7 +806,7 @@ namespace Vitral.Views
             // about to be discarded. Glass registrations and the dock and pill maps are cleared
             // for the same reason.
             FecharCard();
-            _rotulo.Close2(true);
+            _rotulo.Dismiss(true);
             _glass?.Clear();
             _itens.Clear();
             _grupos.Clear();
@@ -907,16 +907,16 @@ namespace Vitral.Views
                 _atrasoRotulo?.Stop();
                 // Only the element that owns the tooltip closes it. Leaving a neighbour after the
                 // tooltip has already moved on leaves it alone.
-                if (_rotulo.Owner2 == alvo)
+                if (_rotulo.Opener == alvo)
                 {
-                    _rotulo.Close2(true);
+                    _rotulo.Dismiss(true);
                     _ultimoRotulo = DateTime.Now;
                 }
             };
             // handledEventsToo is true, so pressing a Pressable that marks the event handled still
             // closes the tooltip.
             alvo.AddHandler(UIElement.MouseLeftButtonDownEvent,
-                new MouseButtonEventHandler((_, e) => _rotulo.Close2(true)), true);
+                new MouseButtonEventHandler((_, e) => _rotulo.Dismiss(true)), true);
         }
 
         private Rect RetanguloNaTela(FrameworkElement el)
@@ -971,14 +971,14 @@ namespace Vitral.Views
         /// </summary>
         private void AbrirCard(FrameworkElement gatilho, Func<UIElement> construir, bool fixar)
         {
-            _rotulo.Close2(true);
+            _rotulo.Dismiss(true);
             if (_gatilho != null && _gatilho != gatilho)
                 AoFecharGatilho(_gatilho); // a pill que estava aberta volta ao lugar antes do novo colar
             _gatilho = gatilho;
             _refazerCard = construir;
             // Hovering over the button whose card is already pinned and open keeps it pinned. Any
             // other hover-open is unpinned.
-            _fixado = fixar || (_fixado && _card.IsOpen && _card.Owner2 == gatilho);
+            _fixado = fixar || (_fixado && _card.IsOpen && _card.Opener == gatilho);
             _foraDesde = DateTime.MaxValue;
             // o gatilho pode ter acabado de ganhar largura (pill esticando): âncora fresca
             var ancora = AoAbrirGatilho(gatilho) ?? RetanguloNaTela(gatilho);
@@ -1004,7 +1004,7 @@ namespace Vitral.Views
             // shrinks back.
             if (_gatilho != null) AoFecharGatilho(_gatilho);
             _fixado = false; _gatilho = null; _refazerCard = null;
-            _card.Close2(false);
+            _card.Dismiss(false);
             Memoria.Agendar();
         }
 
@@ -1885,7 +1885,7 @@ namespace Vitral.Views
 
             async void Confirmar()
             {
-                var texto = campo.Item2.Text.Trim();
+                var texto = campo.Box.Text.Trim();
                 // Empty input is rejected locally, without calling the licence service.
                 if (texto.Length == 0)
                 {
@@ -1905,8 +1905,8 @@ namespace Vitral.Views
             var linha = new Grid { Margin = new Thickness(0, 10, 0, 0) };
             linha.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             linha.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            linha.Children.Add(campo.Item1);
-            campo.Item2.KeyDown += (_, e) => { if (e.Key == Key.Enter) Confirmar(); };
+            linha.Children.Add(campo.Host);
+            campo.Box.KeyDown += (_, e) => { if (e.Key == Key.Enter) Confirmar(); };
             var confirmar = Ui.Pressable(Ui.Label(_abaLicenca == "chave" ? "Ativar" : "Restaurar", 13, FontWeights.SemiBold),
                 double.NaN, 36, 18, Confirmar, Ui.Hairline, null);
             confirmar.Padding = new Thickness(16, 0, 16, 0);
@@ -1918,7 +1918,7 @@ namespace Vitral.Views
             return card;
         }
 
-        private (Border, TextBox) Campo(string dica)
+        private (Border Host, TextBox Box) Campo(string dica)
         {
             var box = new TextBox
             {
@@ -2483,7 +2483,7 @@ namespace Vitral.Views
             {
                 // app em tela cheia: a barra sai de cena
                 FecharCard();
-                _rotulo.Close2(true);
+                _rotulo.Dismiss(true);
                 _presenca.Stop();
                 Hide();
                 return;

@@ -12,7 +12,7 @@ namespace Vitral.Views;
 
 /// <summary>
 /// Popup that opens above an anchor rectangle. By default it never takes focus, so clicking it
-/// leaves the user's current window active. PermitirTeclado lifts that until Close2.
+/// leaves the user's current window active. PermitirTeclado lifts that until Dismiss.
 /// </summary>
 public sealed class FloatWindow : Window
 {
@@ -35,7 +35,7 @@ public sealed class FloatWindow : Window
     private bool _teclado;
 
     public bool IsOpen { get; private set; }
-    public object? Owner2 { get; private set; }
+    public object? Opener { get; private set; }
     /// <summary>
     /// The glass rectangle on screen, without the shadow margin. A window 352 wide gives a glass
     /// 300 wide.
@@ -166,9 +166,9 @@ public sealed class FloatWindow : Window
 
     public void Open(UIElement content, Rect anchor, object? owner, double gap = 10)
     {
-        // Read before Owner2 is replaced.
-        bool vinhaDeOutro = IsOpen && owner != Owner2;
-        Owner2 = owner;
+        // Read before Opener is replaced.
+        bool vinhaDeOutro = IsOpen && owner != Opener;
+        Opener = owner;
         _slot.Children.Clear();
         _slot.Children.Add(content);
         _vidro.Background = Ui.TintBrush();
@@ -202,11 +202,11 @@ public sealed class FloatWindow : Window
         _abre.To(1, 0.34, bounce: 1.0);
     }
 
-    public void Close2(bool rapido = false)
+    public void Dismiss(bool rapido = false)
     {
         if (!IsOpen) return;
         IsOpen = false;
-        Owner2 = null;
+        Opener = null;
         // Restores no-activate so the next Open does not take focus.
         SemTeclado();
         _abre.To(0, rapido ? 0.16 : 0.22, bounce: 1.0);

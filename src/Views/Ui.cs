@@ -3,7 +3,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Media.Effects;
-using WpfAction = System.Action;
 using WpfColor = System.Windows.Media.Color;
 
 namespace Vitral.Views;
@@ -148,14 +147,14 @@ public static class Ui
     static string? _wallDe;
     static ImageSource? Wallpaper()
     {
-        string patch = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+        string caminho = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
             @"Microsoft\Windows\Themes\TranscodedWallpaper");
         try
         {
             // A missing file returns null, and FaixaBase then paints the solid palette colour
             // instead.
-            if (!System.IO.File.Exists(patch)) return null;
-            string assinatura = patch + System.IO.File.GetLastWriteTimeUtc(patch).Ticks; // o WPF põe no cache, é usado a cada frame
+            if (!System.IO.File.Exists(caminho)) return null;
+            string assinatura = caminho + System.IO.File.GetLastWriteTimeUtc(caminho).Ticks; // o WPF põe no cache, é usado a cada frame
             if (_wall is not null && _wallDe == assinatura) return _wall;
             var b = new BitmapImage();
             b.BeginInit();
@@ -163,7 +162,7 @@ public static class Ui
             // Decoding at 64 px wide keeps the bitmap small. The height scales with it.
             b.CacheOption = BitmapCacheOption.OnLoad; b.CreateOptions = BitmapCreateOptions.IgnoreImageCache; b.DecodePixelWidth = 64;
             // EndInit must run inside the using block: after it the stream is disposed.
-            using (var fs = System.IO.File.OpenRead(patch)) { b.StreamSource = fs; b.EndInit(); }
+            using (var fs = System.IO.File.OpenRead(caminho)) { b.StreamSource = fs; b.EndInit(); }
             b.Freeze();
             _wall = b; _wallDe = assinatura;
             return b;
@@ -265,7 +264,7 @@ public static class Ui
     };
 
     /// <summary>Superfície móvel com hover e resposta imediata ao toque.</summary>
-    public static Border Pressable(UIElement content, double w, double h, double radius, WpfAction click,
+    public static Border Pressable(UIElement content, double w, double h, double radius, Action click,
         Brush? rest = null, Brush? hover = null)
     {
         rest ??= Brushes.Transparent; hover ??= Ui.Hover;
